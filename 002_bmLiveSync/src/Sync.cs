@@ -1197,7 +1197,7 @@ namespace bmLiveSync
                 var subsetKeys = masterFSTable.Keys.Where(currentKey => currentKey.StartsWith(relativePath) && currentKey.Length > relativePath.Length);
                 var toDelete = subsetKeys.Except(currentFS.Keys);
                 // Keep only entries at most one level below the given path
-                var deletedDirs = toDelete.Where(folder => folder.Split('\\').Length <= relativePath.Split('\\').Length + 1);
+                var deletedDirs = toDelete.Where(folder => folder.Split(Path.DirectorySeparatorChar).Length <= relativePath.Split(Path.DirectorySeparatorChar).Length + 1);
                 foreach (var file in deletedDirs.ToList())
                 {
                     if (dispatchQueue != null)
@@ -1778,7 +1778,10 @@ OPTIONS:
         async void Synchronize()
         {
             // Registered first, so Ctrl+C during loading also sets shouldExit.
-            SetConsoleCtrlHandler(controlHandler = new HandlerRoutine(OnConsoleCtrl), true);
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+                SetConsoleCtrlHandler(controlHandler = new HandlerRoutine(OnConsoleCtrl), true);
+            else
+                Console.CancelKeyPress += (s, e) => e.Cancel = OnConsoleCtrl(0);
 
             FileMetadata project = await LoadProjects();
 
@@ -1895,6 +1898,6 @@ OPTIONS:
         /// List of local subdirectories guarded against deletion to preserve working
         /// environment during remote --> local synchronization operations
         /// </summary>
-        private static List<string> FORBIDDEN_DELETION_DIRS = new List<string> { ".git\\", ".jazz3\\", ".jazz4\\", ".jazz5\\", ".jazzShed\\" };
+        private static List<string> FORBIDDEN_DELETION_DIRS = new List<string> { ".git", ".jazz3", ".jazz4", ".jazz5", ".jazzShed" }.Select(d => d + Path.DirectorySeparatorChar).ToList();
     }
 }
