@@ -156,7 +156,7 @@ namespace bmLiveSync {
                 if ((this.type == AppCommandType.start && "STARTED".Equals(state) && "true".Equals(this.Options["view"].Value))) {
                     try {
                         System.Console.WriteLine("Opening browser on " + appUrl);
-                        System.Diagnostics.Process.Start(appUrl);
+                        System.Diagnostics.Process.Start(new ProcessStartInfo(appUrl) { UseShellExecute = true });
                     }
                     catch (Exception) {
                         // Could not open browser
@@ -398,11 +398,11 @@ namespace bmLiveSync {
                 allDone.Set();
                 return;
             }
-            // The sync table maps a lowercased local directory to a project name, so this is a
+            // The sync table maps a lowercased local directory to a project id, so this is a
             // reverse lookup on the value. If no entry matches, FirstOrDefault yields a default
             // pair whose Key is null, and the null check below then reports the project as not set
             // up.
-            localDir = Util.GetLongPathName(syncTable.FirstOrDefault(p => p.Value.Equals(project.Name)).Key); // full path in correct case for filesystem
+            localDir = Util.GetLongPathName(syncTable.FirstOrDefault(p => p.Value.Equals(project.Id)).Key); // full path in correct case for filesystem
             if (localDir != null && Directory.Exists(localDir)) {
                 await Command();
             }

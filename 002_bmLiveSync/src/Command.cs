@@ -127,7 +127,7 @@ namespace bmLiveSync
 
         protected virtual string CollectArgument(int index)
         {
-            return CollectOption(RequiredArgs()[index] + ": ", false);
+            return CollectOption(RequiredArgs()[index], false);
         }
 
         protected virtual bool HandleResults()
@@ -136,12 +136,12 @@ namespace bmLiveSync
         }
 
         /// <summary>
-        /// Writes the prompt and reads one line, null at the end of the input. A hidden answer is
-        /// read without echo where there is a terminal.
+        /// Writes the prompt (a name gets ": " after it) and reads one line, null at the end of the
+        /// input. A hidden answer is read without echo where there is a terminal.
         /// </summary>
         protected string CollectOption(string prompt, bool hidden)
         {
-            Console.Write(prompt);
+            Console.Write(prompt.EndsWith(" ") ? prompt : prompt + ": ");
             if (!hidden || Console.IsInputRedirected)
             {
                 return Console.ReadLine();

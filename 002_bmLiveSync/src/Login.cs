@@ -73,9 +73,9 @@ OPTIONS:
             string server = Options["s"].Value;
             if (server.Equals(""))
             {
-                server = CollectOption("Server: ", false) ?? "";
+                server = CollectOption("Server", false) ?? "";
             }
-            string password = CollectOption("Password: ", true) ?? "";
+            string password = CollectOption("Password", true) ?? "";
             user = new JazzHubUser(Arguments[0]);
 
             Console.Write("Logging in...");
