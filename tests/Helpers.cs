@@ -188,6 +188,21 @@ namespace bl.Tests
             return dir;
         }
 
+        /// <summary>
+        /// A new folder synced with that project of alice's (bl sync, then 'q').
+        /// </summary>
+        public string Synced(string home, string project)
+        {
+            string dir = Path.Combine(Bl.NewFolder(), "Work" + project);
+            using (var sync = new Terminal(home, home, "sync", "alice | " + project, "-d", dir))
+            {
+                sync.WaitFor("Press 'q'");
+                sync.Send("q");
+                sync.Exit();
+            }
+            return dir;
+        }
+
         public void Dispose()
         {
             process.Kill(true);
