@@ -20,6 +20,18 @@ namespace bl.Tests
             Terminal.Wait(condition, 40, what);
         }
 
+        /// <summary>
+        /// bl sync with an overwrite flag, its question answered yes, running.
+        /// </summary>
+        Terminal Confirmed(string dir, string flag)
+        {
+            var sync = new Terminal(home, dir, "sync", flag);
+            sync.WaitFor("[Y or N]");
+            sync.Send("y\n");
+            sync.WaitFor("Press 'q'");
+            return sync;
+        }
+
         [Fact]
         public void SyncDownloadsTheProjectThenCarriesChangesBothWaysUntilQ()
         {
@@ -105,11 +117,8 @@ namespace bl.Tests
             Assert.Equal("local", File.ReadAllText(Path.Combine(dir, "a.txt")));
             Assert.Equal("remote", File.ReadAllText(Path.Combine(remote, "a.txt")));
 
-            using (var sync = new Terminal(home, dir, "sync", "--overwritelocal"))
+            using (var sync = Confirmed(dir, "--overwritelocal"))
             {
-                sync.WaitFor("[Y or N]");
-                sync.Send("y\n");
-                sync.WaitFor("Press 'q'");
                 Assert.Equal("remote", File.ReadAllText(Path.Combine(dir, "a.txt")));
                 Assert.True(File.Exists(Path.Combine(dir, "r.txt")));
                 sync.Send("q");
@@ -118,11 +127,8 @@ namespace bl.Tests
 
             File.WriteAllText(Path.Combine(dir, "a.txt"), "local again");
             File.Delete(Path.Combine(dir, "r.txt"));
-            using (var sync = new Terminal(home, dir, "sync", "--overwriteremote"))
+            using (var sync = Confirmed(dir, "--overwriteremote"))
             {
-                sync.WaitFor("[Y or N]");
-                sync.Send("Y\n");
-                sync.WaitFor("Press 'q'");
                 Assert.Equal("local again", File.ReadAllText(Path.Combine(remote, "a.txt")));
                 Assert.False(File.Exists(Path.Combine(remote, "r.txt")));
                 sync.Send("q");
@@ -143,11 +149,8 @@ namespace bl.Tests
             }
             Assert.True(File.Exists(Path.Combine(remote, ".git", "HEAD")));
 
-            using (var sync = new Terminal(home, dir, "sync", "--overwritelocal"))
+            using (var sync = Confirmed(dir, "--overwritelocal"))
             {
-                sync.WaitFor("[Y or N]");
-                sync.Send("y\n");
-                sync.WaitFor("Press 'q'");
                 Directory.Delete(Path.Combine(remote, ".git"), true);
                 File.Delete(Path.Combine(remote, "a.txt"));
                 Assert.Contains("Synchronization stopped due to: entire project deletion.", sync.Exit());
