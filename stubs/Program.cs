@@ -150,7 +150,7 @@ partial class StandIn
         string login = form["login"], password = form["password"];
         bool known = File.ReadAllLines(Path.Combine(stubsDir, "users.txt"))
             .Any(l => !l.StartsWith("#") && l.Trim() == login + ":" + password);
-        if (!known || login.Contains('/'))
+        if (!known)
         {
             ctx.Response.StatusCode = 401;
             return;
@@ -227,7 +227,7 @@ partial class StandIn
     private async Task FileRequest(HttpContext ctx, string user, string relative)
     {
         string local = Local(user, relative);
-        if (local == null || relative.Split('/')[0] == "")
+        if (local == null)
         {
             ctx.Response.StatusCode = 403;
             return;
