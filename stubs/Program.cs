@@ -118,7 +118,7 @@ partial class StandIn
         }
         else if (path.StartsWith("/xfer/export/" + user + "/") && path.EndsWith(".zip") && method == "GET")
         {
-            string dir = Local(user, path.Substring(("/xfer/export/" + user + "/").Length, path.Length - ("/xfer/export/" + user + "/").Length - 4));
+            string dir = Local(user, Path.GetFileNameWithoutExtension(path));
             if (!Directory.Exists(dir))
             {
                 ctx.Response.StatusCode = 404;
@@ -131,7 +131,7 @@ partial class StandIn
         }
         else if (path.StartsWith("/xfer/import/" + user + "/") && method == "POST")
         {
-            await Import(ctx, Local(user, path.Substring(("/xfer/import/" + user + "/").Length)));
+            await Import(ctx, Local(user, Path.GetFileName(path)));
         }
         else if (path.StartsWith("/code/") || path.StartsWith("/api/"))
         {

@@ -177,7 +177,7 @@ namespace bmLiveSync
         /// HTTPS request to the server with the session cookies; default(T) when there is no
         /// server, on a failed status or on an HttpRequestException.
         /// </summary>
-        private async Task<T> Send<T>(HttpMethod method, string server, string path, string query, Dictionary<string, string> headers, HttpContent content)
+        protected async Task<T> Send<T>(HttpMethod method, string server, string path, string query, Dictionary<string, string> headers, HttpContent content)
         {
             if (server == null)
             {

@@ -1,5 +1,4 @@
 using bmLiveSync.Model;
-using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -80,25 +79,18 @@ OPTIONS:
 
             Console.Write("Logging in...");
             cookieContainer = new CookieContainer();
-            HttpClientHandler handler = new HttpClientHandler();
-            handler.CookieContainer = cookieContainer;
-            HttpClient client = new HttpClient(handler);
             try
             {
-                user.HttpResponse = await client.PostAsync(new UriBuilder("https", server, 443, "/login/form").Uri,
+                user.LoginResponse = await Send<LoginResponse>(HttpMethod.Post, server, "/login/form", "", new Dictionary<string, string>(),
                     new FormUrlEncodedContent(new Dictionary<string, string> { { "login", user.Username ?? "" }, { "password", password } }));
-                if (user.HttpResponse.IsSuccessStatusCode)
+                if (user.LoginResponse != null)
                 {
-                    user.LoginResponse = JsonConvert.DeserializeObject<LoginResponse>(await user.HttpResponse.Content.ReadAsStringAsync());
                     user.WorkspaceResponse = await LoadWorkspaces(server);
                 }
             }
-            catch (Exception e) when (e is HttpRequestException || e is UriFormatException)
+            catch (UriFormatException)
             {
-                if (debug)
-                {
-                    Console.WriteLine("Problem " + e.ToString());
-                }
+                // The server name given is not a host name.
             }
 
             if (user.WorkspaceResponse != null && user.WorkspaceResponse.Workspaces.Count > 0)
