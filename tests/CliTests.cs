@@ -49,7 +49,7 @@ namespace bl.Tests
         }
 
         [Fact]
-        public void LogoutRemovesTheCookiesAndCleanRemovesAllLocalState()
+        public void LogoutRemovesTheCookiesAndCleanRemovesAllLocalStateOrSaysWhyNot()
         {
             string home = Bl.NewFolder();
             string blive = Path.Combine(home, "blive");
@@ -61,6 +61,16 @@ namespace bl.Tests
             Assert.False(File.Exists(Path.Combine(blive, "cookies")));
             Assert.True(File.Exists(Path.Combine(blive, "dirproj")));
 
+            // A folder that cannot be removed is reported, and bl still ends.
+            string locked = Path.Combine(blive, "locked");
+            Directory.CreateDirectory(locked);
+            File.WriteAllText(Path.Combine(locked, "f"), "");
+            File.SetUnixFileMode(locked, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            var (code, output) = Bl.Run(Bl.Unprivileged, home, null, null, "lo", "--clean");
+            Assert.Equal(0, code);
+            Assert.Contains("Access to the path '" + Path.Combine(locked, "f") + "' is denied.", output);
+
+            File.SetUnixFileMode(locked, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             Assert.Contains("Logging out... succeeded.", Bl.Run(home, null, null, "lo", "--clean").output);
             Assert.False(Directory.Exists(blive));
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -36,13 +37,23 @@ namespace bl.Tests
         }
 
         /// <summary>
+        /// Runs bl as root without the right to pass over a file's or folder's modes, as a user would.
+        /// </summary>
+        public static readonly string[] Unprivileged = { "setpriv", "--bounding-set", "-dac_override,-dac_read_search" };
+
+        /// <summary>
         /// bl with the given standard input; returns its exit code and what it printed.
         /// </summary>
         public static (int code, string output) Run(string home, string cwd, string input, params string[] args)
         {
-            var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = cwd ?? home };
-            info.ArgumentList.Add(Dll);
-            foreach (string arg in args)
+            return Run(new string[0], home, cwd, input, args);
+        }
+
+        public static (int code, string output) Run(string[] launcher, string home, string cwd, string input, params string[] args)
+        {
+            string[] command = launcher.Concat(new[] { "dotnet", Dll }).Concat(args).ToArray();
+            var info = new ProcessStartInfo(command[0]) { RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = cwd ?? home };
+            foreach (string arg in command.Skip(1))
             {
                 info.ArgumentList.Add(arg);
             }

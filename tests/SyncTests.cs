@@ -74,9 +74,9 @@ namespace bl.Tests
         }
 
         [Fact]
-        public void ChangesMadeWhileStoppedAreReconciledOrReportedAsAConflict()
+        public void ChangesMadeWhileStoppedAreReconciledOrReportedAsAConflictOrAnUnreadableSide()
         {
-            string remote = server.Project("alice", "recon", "a.txt", "a", "b.txt", "b", "c.txt", "c");
+            string remote = server.Project("alice", "recon", "a.txt", "a", "b.txt", "b", "c.txt", "c", "locked/d.txt", "d");
             string dir = server.Synced(home, "recon");
 
             File.WriteAllText(Path.Combine(dir, "a.txt"), "local a");
@@ -92,6 +92,18 @@ namespace bl.Tests
                 sync.Send("q");
                 sync.Exit();
             }
+
+            // A side that cannot be read stops the sync before anything is sent.
+            string broken = Path.Combine(remote, "broken");
+            File.CreateSymbolicLink(broken, Path.Combine(remote, "missing"));
+            var (code, output) = Bl.Run(home, dir, null, "sync");
+            Assert.Equal(0, code);
+            Assert.Contains("Failed to list the files of \"alice | recon\".", output);
+            File.Delete(broken);
+
+            File.SetUnixFileMode(Path.Combine(dir, "locked"), UnixFileMode.None);
+            Assert.Contains("Failed to read \"" + dir + "\".", Bl.Run(Bl.Unprivileged, home, dir, null, "sync").output);
+            Assert.True(File.Exists(Path.Combine(remote, "locked", "d.txt")));
 
             File.WriteAllText(Path.Combine(dir, "a.txt"), "L2");
             File.WriteAllText(Path.Combine(remote, "a.txt"), "R2");

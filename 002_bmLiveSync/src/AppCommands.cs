@@ -70,7 +70,7 @@ namespace bmLiveSync {
 
         public async Task<JObject> LoadStatus(string appName, Target target) {
             JObject status = await Get<JObject>("/code/cfapi/apps",
-                "Name=" + appName + "&Target=" + Uri.EscapeDataString(JsonConvert.SerializeObject(target)),
+                "Name=" + Uri.EscapeDataString(appName) + "&Target=" + Uri.EscapeDataString(JsonConvert.SerializeObject(target)),
                 new Dictionary<string, string> { { "CF-Version", "1" } });
             return status;
         }

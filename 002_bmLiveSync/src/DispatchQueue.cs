@@ -87,18 +87,17 @@ namespace bmLiveSync
                     {
                         if (! (f.Value == null))
                         {
-                            if (f.Value.eType == FileEvent.eventType.delete)
+                            if (f.Value.eType == FileEvent.eventType.delete
+                                && f.Value.currentFile.EndsWith(Path.DirectorySeparatorChar.ToString())
+                                && fileEvent.currentFile.StartsWith(f.Value.currentFile))
                             {
-                                if (f.Value.currentFile.EndsWith(Path.DirectorySeparatorChar.ToString())
-                                    && fileEvent.currentFile.StartsWith(f.Value.currentFile))
-                                {
-                                    return;
-                                }
-                                else if (fileEvent.currentFile.EndsWith(Path.DirectorySeparatorChar.ToString())
-                                    && f.Value.currentFile.StartsWith(fileEvent.currentFile))
-                                {
-                                    set[f.Key] = null;
-                                }
+                                return;
+                            }
+                            else if (fileEvent.eType == FileEvent.eventType.delete
+                                && fileEvent.currentFile.EndsWith(Path.DirectorySeparatorChar.ToString())
+                                && f.Value.currentFile.StartsWith(fileEvent.currentFile))
+                            {
+                                set[f.Key] = null;
                             }
                         }
                     }

@@ -10,8 +10,7 @@ namespace bmLiveSync
     class FileEntry : IEquatable<FileEntry>
     {
         /// <summary>
-        /// Stored but ignored by Equals, yet it is part of the hash code. Entries with equal SHAs
-        /// can therefore hash differently.
+        /// Stored but ignored by Equals and the hash code.
         /// </summary>
         public Int64 dateTime { get; set; }
         public String sha { get; set; }
@@ -39,7 +38,7 @@ namespace bmLiveSync
         
         public override int GetHashCode()
         {
-            return dateTime.GetHashCode() ^ sha.GetHashCode();
+            return sha.GetHashCode();
         }
     }
 }

@@ -69,15 +69,17 @@ USAGE:
                 }
 
                 Console.Write("Logging out... succeeded.");
-                // Only IOException is caught; any other exception thrown here or by the metrics
-                // call skips the allDone.Set below.
                 await LogMetricsEvent(METRICS_ACTIONS.logout, null);
             }
             catch (IOException e)
             {
                 Console.WriteLine(e.Message);
             }
-            // Signals the waiting caller after the metrics call finishes or an IOException is
+            catch (UnauthorizedAccessException e)
+            {
+                Console.WriteLine(e.Message);
+            }
+            // Signals the waiting caller after the metrics call finishes or a failed delete is
             // reported.
             allDone.Set();
         }

@@ -384,6 +384,11 @@ namespace bmLiveSync
                         }
                         catch (IOException)
                         { }
+
+                        if (!status)
+                        {
+                            return false;
+                        }
                     }
                     else
                     {
@@ -404,7 +409,11 @@ namespace bmLiveSync
 
                     //go walk our local content, hashing files on the fly, and looking up
                     //in previous table to see what has changed, added, or deleted
-                    DirSearch(localDir, currentFS, true);
+                    if (!DirSearch(localDir, currentFS, true))
+                    {
+                        Console.WriteLine(string.Format("Failed to read \"{0}\".", localDir));
+                        return false;
+                    }
 
                     //get list of stuff to send to remote (deleted local stuff)
                     var toDelete = masterFSTable.Keys.Except(currentFS.Keys);
@@ -438,6 +447,11 @@ namespace bmLiveSync
                     //Now find out about remote changes
                     //get flat list of remote content here
                     RemoteFileList remoteFileList = await getRemoteList();
+                    if (remoteFileList == null)
+                    {
+                        Console.WriteLine(string.Format("Failed to list the files of \"{0}\".", project.Name));
+                        return false;
+                    }
 
                     //decorate 'remotefileList' Json structure with localized filenames
                     Dictionary<string, FileEntry> expandedRemoteFileList = new Dictionary<string, FileEntry>();
@@ -696,6 +710,10 @@ namespace bmLiveSync
         /// </summary>
         private bool setFileTimeStamps(RemoteFileList remoteList, string localDirLocation, FileMetadata project)
         {
+            if (remoteList == null)
+            {
+                return false;
+            }
             IList<FileList> files = remoteList.FileList;
             foreach (FileList file in files)
             {
@@ -871,7 +889,8 @@ namespace bmLiveSync
 
         /// <summary>
         /// Fills dict with relative keys for every file and directory under sDir. Returns false
-        /// only when sDir is missing. Errors partway are swallowed, so the result can be partial.
+        /// when sDir is missing or a file or folder under it cannot be read, so the result is then
+        /// partial.
         /// </summary>
         private bool DirSearch(string sDir, Dictionary<string, FileEntry> dict, bool processSubDirs)
         {
@@ -888,13 +907,17 @@ namespace bmLiveSync
                     if (File.Exists(currentFile))
                     {
                         string ensureSHA = getSHA(currentFile);
-                        // A file whose hash still fails after the retries is left out. It then
-                        // looks deleted locally to whatever diff uses this result.
+                        // A file whose hash still fails after the retries fails the search, so
+                        // that it does not look deleted locally to a diff of this result.
                         if (!ensureSHA.Equals(""))
                         {
                             // localDir.Length + 1 drops the separator after localDir; this relies
                             // on localDir having no trailing separator.
                             dict.Add(currentFile.Substring(localDir.Length + 1), new FileEntry(File.GetLastWriteTimeUtc(currentFile).ToBinary(), ensureSHA));
+                        }
+                        else
+                        {
+                            return false;
                         }
                     }
                 }
@@ -904,9 +927,9 @@ namespace bmLiveSync
                     // Directory keys end with the separator. This trailing separator is how every
                     // other method tells a directory from a file.
                     dict.Add(dir.Substring(localDir.Length + 1) + Path.DirectorySeparatorChar, new FileEntry(Directory.GetLastWriteTimeUtc(dir).ToBinary(), "0"));
-                    if (processSubDirs)
+                    if (processSubDirs && !DirSearch(dir, dict, processSubDirs))
                     {
-                        DirSearch(dir, dict, processSubDirs);
+                        return false;
                     }
                 }
             }
@@ -916,6 +939,7 @@ namespace bmLiveSync
                 {
                     Console.WriteLine(ex.Message);
                 }
+                return false;
             }
             return true;
         }
@@ -1448,8 +1472,8 @@ namespace bmLiveSync
                     lock (tableLock)
                     {
                         // Prefix removal drops the item and, for a directory key ending in a
-                        // separator, its whole subtree.
-                        masterFSTable = masterFSTable.Where(pair => !pair.Key.StartsWith(originalRelativePath)).ToDictionary(pair => pair.Key, pair => pair.Value);
+                        // separator, its whole subtree; a file drops only its own key.
+                        masterFSTable = masterFSTable.Where(pair => isDirectory ? !pair.Key.StartsWith(originalRelativePath) : pair.Key != originalRelativePath).ToDictionary(pair => pair.Key, pair => pair.Value);
                     }
                     if (verbose)
                     {

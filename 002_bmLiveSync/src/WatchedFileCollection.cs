@@ -72,10 +72,10 @@ namespace bmLiveSync
         /// Watching starts only when enumeration begins and stops when the enumerator is disposed.
         /// </summary>
         public IEnumerator<string> GetEnumerator() {
-            // Dispose to clean up FS Watcher.
-            using (FileSystemWatcher watcher = new FileSystemWatcher(dir)) {
-                // Dispose to clean up the semaphore.
-                using (FileQueue q = new FileQueue()) {
+            // Dispose to clean up the semaphore, after the watcher that releases it has stopped.
+            using (FileQueue q = new FileQueue()) {
+                // Dispose to clean up FS Watcher.
+                using (FileSystemWatcher watcher = new FileSystemWatcher(dir)) {
                     watcher.NotifyFilter = ( NotifyFilters.FileName
                                            | NotifyFilters.DirectoryName
                                            | NotifyFilters.LastWrite
