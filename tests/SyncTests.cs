@@ -146,6 +146,11 @@ namespace bl.Tests
                 sync.Send("q");
                 sync.Exit();
             }
+
+            // A local folder that cannot be read is not sent.
+            Directory.CreateDirectory(Path.Combine(dir, "locked"));
+            File.SetUnixFileMode(Path.Combine(dir, "locked"), UnixFileMode.None);
+            Assert.Contains("Failed to zip \"" + dir + "\".", Bl.Run(Bl.Unprivileged, home, dir, "y\n", "sync", "--overwriteremote").output);
         }
 
         [Fact]

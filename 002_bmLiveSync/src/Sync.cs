@@ -329,6 +329,11 @@ namespace bmLiveSync
 
                     // Uses the first workspace returned.
                     FileMetadata projectMetaData = await GetOrionProject(workspaceResponse.Workspaces[0].Location, project.Name);
+                    if (projectMetaData == null)
+                    {
+                        Console.WriteLine("Workspace not able to be loaded.\n");
+                        return false;
+                    }
 
                     //Now that you know the Workspace ID, go get the list of children in the Workspace we want
                     string projectChildrenLocation = projectMetaData.ChildrenLocation;
@@ -807,11 +812,22 @@ namespace bmLiveSync
             using (FileStream stream = new FileStream(zipFile, FileMode.CreateNew))
             using (ZipArchive archive = new ZipArchive(stream, ZipArchiveMode.Create, true))
             {
-                foreach (string dir in Directory.EnumerateDirectories(path, "*", SearchOption.AllDirectories))
+                try
                 {
-                    // Every directory gets an explicit entry ending in "/", so empty directories
-                    // survive the import.
-                    archive.CreateEntry(dir.Substring(path.Length).Replace(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.AltDirectorySeparatorChar);
+                    foreach (string dir in Directory.EnumerateDirectories(path, "*", SearchOption.AllDirectories))
+                    {
+                        // Every directory gets an explicit entry ending in "/", so empty directories
+                        // survive the import.
+                        archive.CreateEntry(dir.Substring(path.Length).Replace(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.AltDirectorySeparatorChar);
+                    }
+                }
+                catch (UnauthorizedAccessException e)
+                {
+                    if (debug)
+                    {
+                        Console.WriteLine("UnAuthSubDir: {0}", e.Message);
+                    }
+                    return false;
                 }
 
                 // Top-level files first, then each subtree. An unreadable file aborts the whole
