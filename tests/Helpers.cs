@@ -16,7 +16,7 @@ namespace bl.Tests
     {
         public static readonly string Root = FindRoot();
         static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
-        public static readonly string Dll = Path.Combine(Root, "001_bliveCLI", "bin", Configuration, "net10.0", "bl.dll");
+        public static readonly string Dll = Path.Combine(Root, "bliveCLI", "bin", Configuration, "net10.0", "bl.dll");
         public static readonly string StandInDll = Path.Combine(Root, "stubs", "bin", Configuration, "net10.0", "BlStandIn.dll");
 
         static string FindRoot()
