@@ -6,7 +6,6 @@ using System.Timers;
 using bmLiveSync.Model;
 using Newtonsoft.Json;
 using System.IO;
-using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Linq;
@@ -36,7 +35,7 @@ namespace bmLiveSync
         private string localDir;
         private FileMetadata project;
         private DispatchQueue dispatchQueue;
-        private System.Timers.Timer aTimer;
+        private System.Timers.Timer pollTimer;
         private System.Timers.Timer batchTimer;
         /// <summary>
         /// Maps a lowercased, trimmed local directory path to the project id it is synced with.
@@ -89,8 +88,6 @@ namespace bmLiveSync
         {
             await LogMetricsEvent(METRICS_ACTIONS.sync, "start");
 
-            string id = project.Id;
-
             /********************************
                 * Set up local shadow structures
                 */
@@ -124,10 +121,10 @@ namespace bmLiveSync
             };
 
             //set up the timer-based patrol for updates from the server
-            aTimer = new System.Timers.Timer(10000);
-            aTimer.Elapsed += OnTimedEvent;
-            aTimer.Enabled = true;
-            aTimer.AutoReset = true;
+            pollTimer = new System.Timers.Timer(10000);
+            pollTimer.Elapsed += OnTimedEvent;
+            pollTimer.Enabled = true;
+            pollTimer.AutoReset = true;
 
             //kick off the local dispatch queue runner
             var task = Task.Factory.StartNew(async () =>
@@ -157,7 +154,7 @@ namespace bmLiveSync
 
             // Shortening the interval makes OnTimedEvent run almost at once. That tick is what
             // calls allDone.Set and lets Execute return.
-            aTimer.Interval = 10;
+            pollTimer.Interval = 10;
         }
 
         /// <summary>
@@ -168,7 +165,7 @@ namespace bmLiveSync
         {
             // Disabled for the whole handler so a slow request cannot overlap the next tick. It is
             // re-enabled only on the path that does not exit.
-            aTimer.Enabled = false;
+            pollTimer.Enabled = false;
 
             // If no project folder is found, do not continue synchronization
             HandleEntireProjectDelete();
@@ -178,12 +175,12 @@ namespace bmLiveSync
                 return;
             }
 
-            RemoteFileList rfl = await getRemoteList();
+            RemoteFileList remoteFileList = await getRemoteList();
 
             // A null list means the request failed. The tick is skipped and polling continues.
-            if (rfl != null)
+            if (remoteFileList != null)
             {
-                compareLocalRemote(rfl);
+                compareLocalRemote(remoteFileList);
                 if (shouldExit)
                 {
                     allDone.Set();
@@ -191,7 +188,7 @@ namespace bmLiveSync
                 }
             }
 
-            aTimer.Enabled = true;
+            pollTimer.Enabled = true;
         }
 
         /// <summary>
@@ -199,7 +196,7 @@ namespace bmLiveSync
         /// </summary>
         private async Task<RemoteFileList> getRemoteList()
         {
-            RemoteFileList rfl = null;
+            RemoteFileList remoteFileList = null;
             HttpClientHandler handler = new HttpClientHandler();
             handler.CookieContainer = cookieContainer;
             HttpClient client = new HttpClient(handler);
@@ -207,8 +204,7 @@ namespace bmLiveSync
             UriBuilder uri = new UriBuilder();
             uri.Scheme = "https";
             uri.Host = serverInfo.Server;
-            string path = serverInfo.Workspace;
-            uri.Path = path;
+            uri.Path = serverInfo.Workspace;
             // The filter limits the workspace file list to this project's entries.
             uri.Query = "fileList=true&filter=" + project.Id;
 
@@ -221,12 +217,12 @@ namespace bmLiveSync
                 var httpResponseMessage = await client.SendAsync(httpRequestMessage);
                 httpResponseMessage.EnsureSuccessStatusCode();
                 string responseString = await httpResponseMessage.Content.ReadAsStringAsync();
-                rfl = JsonConvert.DeserializeObject<RemoteFileList>(responseString);
+                remoteFileList = JsonConvert.DeserializeObject<RemoteFileList>(responseString);
             }
             catch (HttpRequestException)
             {
             }
-            return rfl;
+            return remoteFileList;
         }
 
         /// <summary>
@@ -237,14 +233,9 @@ namespace bmLiveSync
         private async Task<bool> reconcileFS()
         {
             // Set up shadow filesystem table
-            string appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            string blivePath = Path.Combine(appDataPath, "blive");
-
             // The shadow table file is named after the Base64 of the UTF-8 local path, so each
             // local folder keeps its own table.
             masterFSTableName = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(localDir));
-
-            string fqMasterFSTableName = Path.Combine(blivePath, masterFSTableName);
 
             // Overwrite local content with remote content
             if (Directory.Exists(localDir) && Directory.GetFileSystemEntries(localDir).Length > 0)
@@ -341,7 +332,7 @@ namespace bmLiveSync
                     // ChildrenLocation carries the workspace id as its query string. The part
                     // after "?" is the id; the part before is the path.
                     var queryIndex = projectChildrenLocation.IndexOf("?");
-                    var workspaceid = projectChildrenLocation.Substring(queryIndex + 1, projectChildrenLocation.Length - (queryIndex + 1));
+                    var workspaceid = projectChildrenLocation.Substring(queryIndex + 1);
 
                     var path = projectChildrenLocation.Substring(0, queryIndex);
 
@@ -374,7 +365,7 @@ namespace bmLiveSync
                     // Zip everything in localDir, upload zip and invoke FileOperations/import.
                     var zipFile = Path.Combine(Util.BLiveFolder, "upload" + DateTime.Now.ToBinary() + ".zip");
 
-                    if (getAllFiles(localDir, zipFile))
+                    if (zipAllFiles(localDir, zipFile))
                     {
                         // setRemoteContents rebuilds and saves masterFSTable from the local folder
                         // when it succeeds.
@@ -798,7 +789,7 @@ namespace bmLiveSync
             return true;
         }
 
-        protected bool getAllFiles(string path, string zipFile)
+        protected bool zipAllFiles(string path, string zipFile)
         {
             // The trailing separator makes Substring(path.Length) yield a relative name with no
             // leading separator.
@@ -962,16 +953,16 @@ namespace bmLiveSync
 
 
         /// <summary>
-        /// Despite the local's name, this is SHA-1. Returns "" when the file cannot be read, which
+        /// The SHA-1 of the file as lowercase hex. Returns "" when the file cannot be read, which
         /// getSHA treats as a signal to retry.
         /// </summary>
         private string ComputeSHA(string path)
         {
             try
             {
-                using (var md5 = SHA1.Create())
+                using (var sha1 = SHA1.Create())
                 {
-                    return ToHex(md5.ComputeHash(File.ReadAllBytes(path)), false);
+                    return ToHex(sha1.ComputeHash(File.ReadAllBytes(path)), false);
                 }
             }
             catch (Exception)
@@ -1082,9 +1073,9 @@ namespace bmLiveSync
                     if (File.Exists(current.currentFile) || Directory.Exists(current.currentFile) || (!File.Exists(current.currentFile) && current.eType == FileEvent.eventType.delete))
                     {
                         // Pause folder watcher while sending remote updates
-                        if (aTimer != null)
+                        if (pollTimer != null)
                         {
-                            aTimer.Enabled = false;
+                            pollTimer.Enabled = false;
                         }
 
                         await sendFile(current.fullPath, current.currentFile, current.eType);
@@ -1098,18 +1089,18 @@ namespace bmLiveSync
                         }
 
                         // Resume folder watcher after completing remote updates
-                        if (aTimer != null)
+                        if (pollTimer != null)
                         {
-                            aTimer.Enabled = true;
+                            pollTimer.Enabled = true;
                         }
                     }
                 }
                 else if (current.txKind == FileEvent.txType.receive)
                 {
                     // Pause folder watcher while receiving remote updates
-                    if (aTimer != null)
+                    if (pollTimer != null)
                     {
-                        aTimer.Enabled = false;
+                        pollTimer.Enabled = false;
                     }
 
                     await receiveFile(current.fullPath, current.currentFile, current.eType);
@@ -1122,9 +1113,9 @@ namespace bmLiveSync
                     }
 
                     // Resume folder watcher after completing remote updates
-                    if (aTimer != null)
+                    if (pollTimer != null)
                     {
-                        aTimer.Enabled = true;
+                        pollTimer.Enabled = true;
                     }
                 }
             }
@@ -1330,26 +1321,25 @@ namespace bmLiveSync
         /// </summary>
         private async Task<bool> sendFile(string relativePath, string fullPath, FileEvent.eventType eType)
         {
-            string originalRelativePath = relativePath;
-            bool isDirectory = originalRelativePath.EndsWith(Path.DirectorySeparatorChar.ToString());
+            bool isDirectory = relativePath.EndsWith(Path.DirectorySeparatorChar.ToString());
 
             lock (tableLock)
             {
                 // Determine if file/folder has been deleted on remote or if contents of file/folder have been changed
-                if (eType == FileEvent.eventType.delete && !masterFSTable.ContainsKey(originalRelativePath))
+                if (eType == FileEvent.eventType.delete && !masterFSTable.ContainsKey(relativePath))
                 {
                     return false;
                 }
-                else if (eType != FileEvent.eventType.delete || !masterFSTable.ContainsKey(originalRelativePath))
+                else if (eType != FileEvent.eventType.delete || !masterFSTable.ContainsKey(relativePath))
                 {
-                    if (masterFSTable.ContainsKey(originalRelativePath))
+                    if (masterFSTable.ContainsKey(relativePath))
                     {
                         // An unchanged SHA means this event echoes a file just written by
                         // receiveFile. Directories always have "0", so a known directory is never
                         // resent.
                         string currentSHA = isDirectory ? "0" : getSHA(fullPath);
 
-                        if (masterFSTable[originalRelativePath].sha.Equals(currentSHA))
+                        if (masterFSTable[relativePath].sha.Equals(currentSHA))
                         {
                             return false;
                         }
@@ -1357,9 +1347,9 @@ namespace bmLiveSync
                 }
 
                 // Do not alow deletion restricted directories (branches, screen sessions, build details, etc.)
-                if (eType == FileEvent.eventType.delete && !isOverwriteRemote && FORBIDDEN_DELETION_DIRS.Contains(originalRelativePath))
+                if (eType == FileEvent.eventType.delete && !isOverwriteRemote && FORBIDDEN_DELETION_DIRS.Contains(relativePath))
                 {
-                    HandleForbiddenDirDelete(originalRelativePath);
+                    HandleForbiddenDirDelete(relativePath);
                     return false;
                 }
 
@@ -1370,14 +1360,9 @@ namespace bmLiveSync
                 }
             }
 
-            string changeType, modified;
-
-            changeType = getChangeType(eType);
-
-            modified = "> " + changeType + " " + originalRelativePath + "...";
             if (verbose)
             {
-                Console.Write(modified);
+                Console.Write("> " + getChangeType(eType) + " " + relativePath + "...");
             }
 
 
@@ -1385,7 +1370,7 @@ namespace bmLiveSync
             // URL.
             if ((eType == FileEvent.eventType.add) && isDirectory)
             {
-                bool status = await createNewRemoteDir(originalRelativePath, fullPath);
+                bool status = await createNewRemoteDir(relativePath, fullPath);
                 if (verbose && status)
                 {
                     Console.WriteLine(" OK");
@@ -1401,17 +1386,16 @@ namespace bmLiveSync
             uri.Scheme = "https";
             uri.Host = serverInfo.Server;
 
-            uri.Path = uri.Path = project.Location + Uri.EscapeDataString(originalRelativePath.Replace("\\", "/"));
+            uri.Path = project.Location + Uri.EscapeDataString(relativePath.Replace("\\", "/"));
 
             if ((eType == FileEvent.eventType.add) || (eType == FileEvent.eventType.modify))
             {
                 var httpRequestMessage = new HttpRequestMessage(HttpMethod.Put, uri.Uri);
                 httpRequestMessage.Headers.Add("Orion-Version", "1");
-                FileStream uploadFileStream;
                 try
                 {
                     //Write out the stream in binary format
-                    using (uploadFileStream = new FileStream(fullPath, FileMode.Open, FileAccess.Read))
+                    using (FileStream uploadFileStream = new FileStream(fullPath, FileMode.Open, FileAccess.Read))
                     {
                         httpRequestMessage.Content = new StreamContent(uploadFileStream);
 
@@ -1428,16 +1412,16 @@ namespace bmLiveSync
 
                             lock (tableLock)
                             {
-                                if (masterFSTable.ContainsKey(originalRelativePath))
+                                if (masterFSTable.ContainsKey(relativePath))
                                 {
                                     // The server ETag is stored as the SHA, so later comparisons
                                     // against a local hex digest treat the file as unchanged only
                                     // if the two match.
-                                    masterFSTable[originalRelativePath] = new FileEntry(Directory.GetLastWriteTimeUtc(fullPath).ToBinary(), fileMetadata.ETag);
+                                    masterFSTable[relativePath] = new FileEntry(Directory.GetLastWriteTimeUtc(fullPath).ToBinary(), fileMetadata.ETag);
                                 }
                                 else
                                 {
-                                    masterFSTable.Add(originalRelativePath, new FileEntry(Directory.GetLastWriteTimeUtc(fullPath).ToBinary(), fileMetadata.ETag));
+                                    masterFSTable.Add(relativePath, new FileEntry(Directory.GetLastWriteTimeUtc(fullPath).ToBinary(), fileMetadata.ETag));
                                 }
                             }
 
@@ -1489,7 +1473,7 @@ namespace bmLiveSync
                     {
                         // Prefix removal drops the item and, for a directory key ending in a
                         // separator, its whole subtree; a file drops only its own key.
-                        masterFSTable = masterFSTable.Where(pair => isDirectory ? !pair.Key.StartsWith(originalRelativePath) : pair.Key != originalRelativePath).ToDictionary(pair => pair.Key, pair => pair.Value);
+                        masterFSTable = masterFSTable.Where(pair => isDirectory ? !pair.Key.StartsWith(relativePath) : pair.Key != relativePath).ToDictionary(pair => pair.Key, pair => pair.Value);
                     }
                     if (verbose)
                     {
@@ -1546,16 +1530,10 @@ namespace bmLiveSync
         /// </summary>
         private async Task<bool> receiveFile(string relativePath, string fullPath, FileEvent.eventType eType)
         {
-            string originalRelativePath = relativePath;
 
-            string changeType, modified;
-
-            changeType = getChangeType(eType);
-
-            modified = "< " + changeType + " " + originalRelativePath + "...";
             if (verbose)
             {
-                Console.Write(modified);
+                Console.Write("< " + getChangeType(eType) + " " + relativePath + "...");
             }
 
             // Remote-derived paths that resolve outside localDir are refused before any write or
@@ -1573,7 +1551,7 @@ namespace bmLiveSync
             {
                 // Only directory adds are handled here. File adds fall through to the download
                 // below, like modifies.
-                if (originalRelativePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                if (relativePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
                     lock (tableLock)
                     {
@@ -1584,7 +1562,7 @@ namespace bmLiveSync
                             {
                                 Console.WriteLine(" OK");
                             }
-                            masterFSTable.Add(originalRelativePath, new FileEntry(Directory.GetLastWriteTimeUtc(fullPath).ToBinary(), "0"));
+                            masterFSTable.Add(relativePath, new FileEntry(Directory.GetLastWriteTimeUtc(fullPath).ToBinary(), "0"));
                         }
                         catch (System.IO.IOException e)
                         {
@@ -1613,7 +1591,7 @@ namespace bmLiveSync
                             }
                             // Prefix removal also drops every table entry under the deleted
                             // folder.
-                            masterFSTable = masterFSTable.Where(pair => !pair.Key.StartsWith(originalRelativePath)).ToDictionary(pair => pair.Key, pair => pair.Value);
+                            masterFSTable = masterFSTable.Where(pair => !pair.Key.StartsWith(relativePath)).ToDictionary(pair => pair.Key, pair => pair.Value);
                         }
                         // Delete a local file removed on the remote
                         else
@@ -1622,7 +1600,7 @@ namespace bmLiveSync
                             {
                                 File.Delete(fullPath);
                             }
-                            masterFSTable.Remove(originalRelativePath);
+                            masterFSTable.Remove(relativePath);
                         }
                     }
                     catch (System.IO.IOException e)
@@ -1647,7 +1625,7 @@ namespace bmLiveSync
             UriBuilder uri = new UriBuilder();
             uri.Scheme = "https";
             uri.Host = serverInfo.Server;
-            uri.Path = uri.Path = project.Location + Uri.EscapeDataString(originalRelativePath.Replace("\\", "/"));
+            uri.Path = project.Location + Uri.EscapeDataString(relativePath.Replace("\\", "/"));
 
             var httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, uri.Uri);
             httpRequestMessage.Headers.Add("Orion-Version", "1");
@@ -1674,7 +1652,7 @@ namespace bmLiveSync
                     // snapshot a half-written file or the table mid-update.
                     lock (tableLock)
                     {
-                        using (SHA1 md5 = SHA1.Create())
+                        using (SHA1 sha1 = SHA1.Create())
                         {
                             using (var fileStream = File.Create(fullPath))
                             {
@@ -1686,21 +1664,21 @@ namespace bmLiveSync
                                     // The hash is computed while writing, giving the same
                                     // lowercase hex as ComputeSHA. The echo check in sendFile then
                                     // sees the file as unchanged.
-                                    md5.TransformBlock(buffer, 0, numRead, buffer, 0);
+                                    sha1.TransformBlock(buffer, 0, numRead, buffer, 0);
                                 }
 
-                                md5.TransformFinalBlock(buffer, 0, 0);
+                                sha1.TransformFinalBlock(buffer, 0, 0);
                             }
 
-                            string currentSHA = ToHex(md5.Hash, false);
+                            string currentSHA = ToHex(sha1.Hash, false);
 
-                            if (masterFSTable.ContainsKey(originalRelativePath))
+                            if (masterFSTable.ContainsKey(relativePath))
                             {
-                                masterFSTable[originalRelativePath] = new FileEntry(File.GetLastWriteTimeUtc(fullPath).ToBinary(), currentSHA);
+                                masterFSTable[relativePath] = new FileEntry(File.GetLastWriteTimeUtc(fullPath).ToBinary(), currentSHA);
                             }
                             else
                             {
-                                masterFSTable.Add(originalRelativePath, new FileEntry(File.GetLastWriteTimeUtc(fullPath).ToBinary(), currentSHA));
+                                masterFSTable.Add(relativePath, new FileEntry(File.GetLastWriteTimeUtc(fullPath).ToBinary(), currentSHA));
                             }
                         }
                     }
@@ -1924,9 +1902,9 @@ OPTIONS:
         private bool OnConsoleCtrl(int ctrlType)
         {
             shouldExit = true;
-            if (aTimer != null)
+            if (pollTimer != null)
             {
-                aTimer.Interval = 10;
+                pollTimer.Interval = 10;
             }
             Console.Write("Exiting...");
             // Returning true marks the event handled, so the process is not killed and allDone can
