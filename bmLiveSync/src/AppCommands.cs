@@ -33,20 +33,16 @@ namespace bmLiveSync {
         /// <summary>Load the manifest file of the project</summary>
         /// <param name="manifestPath">Path to manifest _relative_ to the project location</param>
         public async Task<JObject> LoadManifest(string manifestPath) {
-            JObject response = await Get<JObject>("/code/cfapi/manifests"
+            return await Get<JObject>("/code/cfapi/manifests"
                 + project.Location + manifestPath.Replace(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
                 "Strict=true",
                 new Dictionary<string, string> { { "CF-Version", "1" } });
-            return response;
         }
 
         public async Task<JObject> LoadAppState(String appUrl, Target target) {
-
-            JObject response = await Get<JObject>("/code/bmapi/apps",
+            return await Get<JObject>("/code/bmapi/apps",
                 "Url=" + Uri.EscapeDataString(appUrl) + "&Target=" + Uri.EscapeDataString(JsonConvert.SerializeObject(target)),
                 new Dictionary<string, string> {});
-
-            return response;
         }
 
         public async Task<bool> LoadLiveEdit(String appUrl, Target target) {
@@ -63,16 +59,13 @@ namespace bmLiveSync {
 
             String jsonChangeAppState = JsonConvert.SerializeObject(changeAppState);
 
-            JObject response = await Put<JObject>("/code/bmapi/apps", "", new Dictionary<string, string>(), new StringContent(jsonChangeAppState));
-
-            return response;
+            return await Put<JObject>("/code/bmapi/apps", "", new Dictionary<string, string>(), new StringContent(jsonChangeAppState));
         }
 
         public async Task<JObject> LoadStatus(string appName, Target target) {
-            JObject status = await Get<JObject>("/code/cfapi/apps",
+            return await Get<JObject>("/code/cfapi/apps",
                 "Name=" + Uri.EscapeDataString(appName) + "&Target=" + Uri.EscapeDataString(JsonConvert.SerializeObject(target)),
                 new Dictionary<string, string> { { "CF-Version", "1" } });
-            return status;
         }
 
         public async Task<bool> PrintStatus(string appName, Target target) {
@@ -169,15 +162,13 @@ namespace bmLiveSync {
         }
 
         public async Task<CFPlansResponse> GetAppPlans() {
-            CFPlansResponse response = await Get<CFPlansResponse>("/code/cfapi/plans" + project.Location,
+            return await Get<CFPlansResponse>("/code/cfapi/plans" + project.Location,
                 "",
                 new Dictionary<string, string> { { "CF-Version", "1" } });
-            return response;
         }
 
         public async Task<JArray> GetRegions() {
-            JArray regions = await Get<JArray>("/api/v1/bluemix_bridge/regions", "", new Dictionary<string, string>());
-            return regions;
+            return await Get<JArray>("/api/v1/bluemix_bridge/regions", "", new Dictionary<string, string>());
         }
 
         public async Task<JObject> GetOrgs(string name, string url, string manageUrl) {
@@ -186,8 +177,7 @@ namespace bmLiveSync {
             anOrg.Add("Url", url);
             anOrg.Add("ManageUrl", manageUrl);
 
-            JObject orgResponse = await Get<JObject>("/code/cfapi/orgs", "Target=" + Uri.EscapeDataString(JsonConvert.SerializeObject(anOrg)), new Dictionary<string, string> { { "CF-Version", "1" } });
-            return orgResponse;
+            return await Get<JObject>("/code/cfapi/orgs", "Target=" + Uri.EscapeDataString(JsonConvert.SerializeObject(anOrg)), new Dictionary<string, string> { { "CF-Version", "1" } });
         }
 
         protected override void Initialize() {
@@ -196,8 +186,7 @@ namespace bmLiveSync {
         }
 
         protected override List<string> RequiredArgs() {
-            List<string> required = new List<string>() { "Project Name" };
-            return required;
+            return new List<string>() { "Project Name" };
         }
 
         protected override Dictionary<string, Option> DefinedOptions() {
@@ -275,23 +264,23 @@ namespace bmLiveSync {
                     // method falls through to return null.
                     if(type == AppCommandType.start) // only for "start" commands
                     {
-                        string erManifestPath = manifestFlag;
+                        string manifestPath = manifestFlag;
                         LaunchConfig newConfig = new LaunchConfig();
                         // The config records the manifest path exactly as the user gave it, which
                         // may be empty. The default name is only substituted for loading.
-                        newConfig.Path = erManifestPath;
-                        if (erManifestPath.Equals("")) {
-                            erManifestPath = MANIFEST;
+                        newConfig.Path = manifestPath;
+                        if (manifestPath.Equals("")) {
+                            manifestPath = MANIFEST;
                         }
-                        JObject result = await LoadManifest(erManifestPath);
+                        JObject result = await LoadManifest(manifestPath);
                         if (result == null) {
-                            Console.WriteLine(string.Format("\nERROR: Could not find manifest \"{0}\".", erManifestPath));
+                            Console.WriteLine(string.Format("\nERROR: Could not find manifest \"{0}\".", manifestPath));
                             return null;
                         }
                         // This stored manifest is reused later in RunCommand, which then skips its
                         // own manifest load.
                         manifest = (JObject)result["Contents"];
-                        Console.WriteLine(string.Format("Creating launch configuration for manifest \"{0}\".\n", erManifestPath));
+                        Console.WriteLine(string.Format("Creating launch configuration for manifest \"{0}\".\n", manifestPath));
 
                         newConfig.ServiceId = "com.ibm.cloudoe.orion.client.deploy";
                         newConfig.Type = "Cloud Foundry";
@@ -323,22 +312,22 @@ namespace bmLiveSync {
                             return null;
                         }
 
-                        int promptReasponse = PromptChoice("Available Targets:\n", "Target", regionsResult.Select(r => (string)r["display_name"]).ToList());
-                        newLaunchTarget.Url = (string)regionsResult[promptReasponse]["cf_api"];
+                        int promptResponse = PromptChoice("Available Targets:\n", "Target", regionsResult.Select(r => (string)r["display_name"]).ToList());
+                        newLaunchTarget.Url = (string)regionsResult[promptResponse]["cf_api"];
 
-                        JObject orgNameResult = await GetOrgs((string)regionsResult[promptReasponse]["display_name"], (string)regionsResult[promptReasponse]["cf_api"], (string)regionsResult[promptReasponse]["console_url"]);
+                        JObject orgNameResult = await GetOrgs((string)regionsResult[promptResponse]["display_name"], (string)regionsResult[promptResponse]["cf_api"], (string)regionsResult[promptResponse]["console_url"]);
                         if (orgNameResult == null) {
                             Console.WriteLine("ERROR: Could not find logged user organizations.");
                             return null;
                         }
 
-                        int promptReasponseOrgs = PromptChoice("Available Organizations:\n", "Organization", ((JArray)orgNameResult["Orgs"]).Select(o => (string)o["Name"]).ToList());
+                        int promptResponseOrgs = PromptChoice("Available Organizations:\n", "Organization", ((JArray)orgNameResult["Orgs"]).Select(o => (string)o["Name"]).ToList());
 
-                        newLaunchTarget.Org = (string)orgNameResult["Orgs"][promptReasponseOrgs]["Name"];
+                        newLaunchTarget.Org = (string)orgNameResult["Orgs"][promptResponseOrgs]["Name"];
 
-                        int promptReasponseSpaces = PromptChoice("Available Spaces:\n", "Space", ((JArray)orgNameResult["Orgs"][promptReasponseOrgs]["Spaces"]).Select(s => (string)s["Name"]).ToList());
+                        int promptResponseSpaces = PromptChoice("Available Spaces:\n", "Space", ((JArray)orgNameResult["Orgs"][promptResponseOrgs]["Spaces"]).Select(s => (string)s["Name"]).ToList());
 
-                        newLaunchTarget.Space = (string)orgNameResult["Orgs"][promptReasponseOrgs]["Spaces"][promptReasponseSpaces]["Name"];
+                        newLaunchTarget.Space = (string)orgNameResult["Orgs"][promptResponseOrgs]["Spaces"][promptResponseSpaces]["Name"];
 
                         Console.WriteLine();
 
@@ -526,19 +515,20 @@ namespace bmLiveSync {
                         return;
                     }
                     
-                    request = new StartAppRequest();
-            		((StartAppRequest)request).ContentLocation = Uri.UnescapeDataString(project.Location);
-            		((StartAppRequest)request).Manifest = manifest;
-            		((StartAppRequest)request).Packager = prms.DevMode != null ? prms.DevMode.Packager : null;
+                    StartAppRequest startRequest = new StartAppRequest();
+                    request = startRequest;
+                    startRequest.ContentLocation = Uri.UnescapeDataString(project.Location);
+                    startRequest.Manifest = manifest;
+                    startRequest.Packager = prms.DevMode != null ? prms.DevMode.Packager : null;
 
                     if (liveMode) {
                         //use instrumentation parameters from launch shortcut and overwrite them with parameters from live edit
-                        ((StartAppRequest)request).Instrumentation  = new JObject();
+                        startRequest.Instrumentation = new JObject();
                         if (prms.DevMode != null && prms.DevMode.Instrumentation != null) {
-                            ((StartAppRequest)request).Instrumentation.Merge(prms.DevMode.Instrumentation);
+                            startRequest.Instrumentation.Merge(prms.DevMode.Instrumentation);
                         }
                         if (prms.Instrumentation != null) {
-                            ((StartAppRequest)request).Instrumentation.Merge(prms.Instrumentation);
+                            startRequest.Instrumentation.Merge(prms.Instrumentation);
                         }
                     }
                     LogMetricsEvent(METRICS_ACTIONS.start, null);
@@ -548,8 +538,9 @@ namespace bmLiveSync {
 
                 }
                 if (this.type == AppCommandType.stop) {
-                    request = new StopAppRequest();
-            		((StopAppRequest)request).State = "Stopped";
+                    StopAppRequest stopRequest = new StopAppRequest();
+                    request = stopRequest;
+                    stopRequest.State = "Stopped";
                     LogMetricsEvent(METRICS_ACTIONS.stop, null);
                     Console.WriteLine(string.Format("Stopping app:\n\n    {0}\n\nwith launch configuration:\n\n    {1}\n\nTarget: {2}\nOrg: {3}\nSpace: {4}\nManifest: {5}",
                         prms.Name, launchPath,

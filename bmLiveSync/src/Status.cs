@@ -58,10 +58,10 @@ ARGUMENTS:
                 foreach (string filename in files) {
                     // A malformed or empty file throws here and stops the whole listing.
                     LaunchConfig config = JsonConvert.DeserializeObject<LaunchConfig>(File.ReadAllText(filename));
-                    Params paramss = config.Params;
+                    Params prms = config.Params;
                     // Key is the app name plus the serialized target. Two configs differing only
                     // in other settings count as one app.
-                    string configKey = paramss.Name + JsonConvert.SerializeObject(paramss.Target);
+                    string configKey = prms.Name + JsonConvert.SerializeObject(prms.Target);
                     if (! uniqueConfigs.ContainsKey(configKey)) {
                         uniqueConfigs.Add(configKey, config);
                     }
@@ -70,11 +70,11 @@ ARGUMENTS:
                 
                 foreach (string key in uniqueConfigs.Keys) {
                     LaunchConfig config = uniqueConfigs[key];
-                    Params paramss = config.Params;
+                    Params prms = config.Params;
                     // A metrics event is logged for every app checked, not once per command.
                     await LogMetricsEvent(METRICS_ACTIONS.status, null);
-                    Console.WriteLine("Getting status for \"{0}\"...", paramss.Name);
-                    if (! await PrintStatus(paramss.Name, paramss.Target)) {
+                    Console.WriteLine("Getting status for \"{0}\"...", prms.Name);
+                    if (! await PrintStatus(prms.Name, prms.Target)) {
                         Console.WriteLine("FALIED");
                     }
                 }
