@@ -85,7 +85,7 @@ namespace bmLiveSync
                 {
                     foreach (KeyValuePair<string, FileEvent> f in set)
                     {
-                        if (! (f.Value == null))
+                        if (f.Value != null)
                         {
                             if (f.Value.eType == FileEvent.eventType.delete
                                 && f.Value.currentFile.EndsWith(Path.DirectorySeparatorChar.ToString())

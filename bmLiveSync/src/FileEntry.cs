@@ -15,10 +15,10 @@ namespace bmLiveSync
         public Int64 dateTime { get; set; }
         public String sha { get; set; }
 
-        public FileEntry(Int64 dateTime, String p)
+        public FileEntry(Int64 dateTime, String sha)
         {
             this.dateTime = dateTime;
-            this.sha = p;
+            this.sha = sha;
         }
 
         /// <summary>

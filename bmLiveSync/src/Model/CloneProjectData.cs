@@ -22,8 +22,7 @@ namespace bmLiveSync.Model
     public class JazzCloneProjectData : CloneProjectData
     {
         /// <summary>
-        /// Parameter order is fixed by callers; note that repositoryUrl is set twice with the same
-        /// value.
+        /// Parameter order is fixed by callers.
         /// </summary>
         public JazzCloneProjectData(bool Init,
                                 string repositoryUrl,
@@ -39,7 +38,6 @@ namespace bmLiveSync.Model
             this.projectName = projectName;
             this.uuid = uuid;
             this.user = user;
-            this.repositoryUrl = repositoryUrl;
             this.deleteSource = deleteSource;
             this.initProject = initProject;
             this.initReadme = initReadme;
